@@ -1,0 +1,64 @@
+using System;
+using System.Text;
+
+class Logger
+{
+    public enum Level
+    {
+        L_NONE = 0,
+        L_ERROR = 1,
+        L_WARNING = 2,
+        L_INFO = 3,
+        L_DEBUG = 4
+    }
+
+    private static Logger instance = new Logger();
+
+    private Level level;
+
+    public Logger()
+    {
+        level = Level.L_NONE;
+    }
+
+    public void init(Level level)
+    {
+        this.level = level;
+    }
+    public Level getLevel()
+    {
+        return level;
+    }
+
+    public void write(Level level, String msg)
+    {
+        StringBuilder buffer = new StringBuilder(msg.Length + 50);
+        writeTitle(level, buffer);
+        buffer.Append(msg);
+        Console.WriteLine(buffer);
+    }
+
+    public static Logger getInstance()
+    {
+        return instance;
+    }
+
+    void writeTitle(Level level, StringBuilder text)
+    {
+        sbyte titleChar = (sbyte)'X';
+        switch (level)
+        {
+            case Level.L_ERROR: titleChar = (sbyte)'E'; break;
+            case Level.L_WARNING: titleChar = (sbyte)'W'; break;
+            case Level.L_INFO: titleChar = (sbyte)'I'; break;
+            case Level.L_DEBUG: titleChar = (sbyte)'D'; break;
+        }
+
+        DateTime timestamp = DateTime.Now;
+        
+        text.AppendFormat("{0} KENWOOD NXDN ({1} | {2}): ",
+            timestamp.ToString("HH:mm:ss.ffffff"),
+            (char)titleChar,
+            System.Threading.Thread.CurrentThread.ManagedThreadId);
+    }
+}
