@@ -794,7 +794,6 @@ namespace ConsoleApplication1
                                     start_addr2 = pad_addr;
 
                                     binary_firmware.Write(enc.GetBytes(start_addr2));
-                                    binary_firmware.Write(enc.GetBytes(start_addr));
                                     binary_firmware.Write(SPLIT_LEFT);
                                     binary_firmware.Write(enc.GetBytes(dat_length));
                                     binary_firmware.Write(ENTER_CODE2);

@@ -41,11 +41,13 @@ namespace ConsoleApplication1
             string text = "";
 
             // Arguments are joined with a space after each, so a path with spaces that the shell
-            // split apart is rebuilt, keeping one trailing space; no arguments leaves text empty.
+            // split apart is rebuilt; the trailing space is trimmed off, and no arguments leaves
+            // text empty.
             foreach (string Arg in args)
             {
                 text = text + Arg + " ";
             }
+            text = text.Trim();
 
             {
                 string path_cash;
