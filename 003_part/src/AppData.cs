@@ -160,6 +160,105 @@ internal class AppData
     }
 
     /// <summary>
+    /// Clears, then reads and checks every setting of the host's startup information. False when a
+    /// required one is missing or invalid: an IP that does not parse, a port out of range, an
+    /// unknown category, spacing or system type, too many groups, no vocoder list, or no RAN
+    /// decode list for the 470 trunking system.
+    /// </summary>
+    public unsafe bool init(CKenwoodNexedgeStartupInfo* info)
+    {
+        clear();
+
+        IPAddress ip;
+        if (!IPAddress.TryParse(new String(info->siteIP, 0, 16).Split('\0')[0], out ip)) return false;
+        siteIP = ip;
+        if (!IPAddress.TryParse(new String(info->localIP, 0, 16).Split('\0')[0], out ip)) return false;
+        localIP = ip;
+        if (!isPort(info->sitePort) || !isPort(info->localPort)) return false;
+        sitePort = info->sitePort;
+        localPort = info->localPort;
+        if (info->beginRtpPort != 0 || info->endRtpPort != 0)
+        {
+            if (!isPort(info->beginRtpPort) || !isPort(info->endRtpPort) || info->beginRtpPort > info->endRtpPort) return false;
+            beginRtpPort = info->beginRtpPort;
+            endRtpPort = info->endRtpPort;
+        }
+
+        if (!Enum.IsDefined(typeof(NetworkCategory), (int)info->networkCategory)
+            || !Enum.IsDefined(typeof(ChannelSpacing), (int)info->channelSpacing)
+            || !Enum.IsDefined(typeof(SystemType), (int)info->systemType)) return false;
+        category = (NetworkCategory)info->networkCategory;
+        channelSpacing = (ChannelSpacing)info->channelSpacing;
+        sysType = (SystemType)info->systemType;
+
+        systemNo = info->systemNo;
+        siteNo = info->siteNo;
+        consoleId = info->consoleId;
+
+        if (info->groupCount > 16 || info->ranDecodeCount > 16 || info->encryptionDataLength > 8) return false;
+        groups = new int[info->groupCount];
+        for (int i = 0; i < groups.Length; i++) groups[i] = info->groups[i];
+
+        if (info->vocoders == 0) return false;
+        vocoders = new String((sbyte*)info->vocoders);
+        if (vocoders.Length == 0) return false;
+        logLevelVocoders = info->logLevelVocoders;
+
+        if (info->ranDecodeCount > 0)
+        {
+            ranDecode = new byte[info->ranDecodeCount];
+            for (int i = 0; i < ranDecode.Length; i++) ranDecode[i] = info->ranDecode[i];
+        }
+        else if (sysType == SystemType.NxiPci470DlisTrunking)
+        {
+            return false;
+        }
+        ranEncode = info->ranEncode;
+
+        if (info->encryptionDataLength > 0)
+        {
+            byte[] data = new byte[info->encryptionDataLength];
+            for (int i = 0; i < data.Length; i++) data[i] = info->encryptionData[i];
+            encryptionData = new EncryptionData(info->encryptionKey, data);
+        }
+
+        return true;
+    }
+
+    private static bool isPort(int port)
+    {
+        return port > 0 && port <= 65535;
+    }
+
+    /// <summary>
+    /// Writes every setting on its own debug line.
+    /// </summary>
+    public void print()
+    {
+        if (Logger.getInstance().getLevel() < Logger.Level.L_DEBUG)
+        {
+            return;
+        }
+
+        Logger logger = Logger.getInstance();
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: systemNo ({0})", systemNo));
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: siteNo ({0})", siteNo));
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: consoleId ({0})", consoleId));
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: site ({0}:{1})", siteIP, sitePort));
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: local ({0}:{1})", localIP, localPort));
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: groups ({0})", groups == null ? "" : String.Join(",", groups)));
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: encryption key ({0})", encryptionData == null ? "none" : encryptionData.key.ToString()));
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: category ({0})", category));
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: channelSpacing ({0})", channelSpacing));
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: vocoders ({0})", vocoders));
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: logLevelVocoders ({0})", logLevelVocoders));
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: rtp ports ({0} - {1})", beginRtpPort, endRtpPort));
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: sysType ({0})", sysType));
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: ranDecode ({0})", ranDecode == null ? "" : String.Join(",", ranDecode)));
+        logger.write(Logger.Level.L_DEBUG, String.Format("AppData: ranEncode ({0})", ranEncode));
+    }
+
+    /// <summary>
     /// Always returns the same object, which the static initializer created before this call could
     /// run.
     /// </summary>

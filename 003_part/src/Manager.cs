@@ -54,6 +54,7 @@ public partial class Manager
             {
                 return -2;
             }
+            this.setCallbacks(info);
             this.initConnect();
             int result = this.vocodersManager.open(appData.vocoders, appData.logLevelVocoders);
             if (result != -1)

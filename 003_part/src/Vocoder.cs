@@ -43,4 +43,38 @@ unsafe internal class Vocoder
     {
         Module1.TorvotecVocoderApiStopVocoder(_vc);
     }
+
+    public int WriteSpeechData(byte[] data, int size)
+    {
+        fixed (byte* p = data)
+        {
+            return Module1.TorvotecVocoderApiWriteSpeechDataToVocoder(_vc, p, size);
+        }
+    }
+
+    public int WriteChannelData(byte[] data, int size)
+    {
+        fixed (byte* p = data)
+        {
+            return Module1.TorvotecVocoderApiWriteChannelDataToVocoder(_vc, p, size);
+        }
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    public bool ReadSpeechData(byte[] data)
+    {
+        fixed (byte* p = data)
+        {
+            return Module1.TorvotecVocoderApiReadSpeechDataFromVocoder(_vc, p, data.Length);
+        }
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    public bool ReadChannelData(byte[] data)
+    {
+        fixed (byte* p = data)
+        {
+            return Module1.TorvotecVocoderApiReadChannelDataFromVocoder(_vc, p, data.Length);
+        }
+    }
 }
