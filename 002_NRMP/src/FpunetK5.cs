@@ -149,6 +149,7 @@ namespace NRMP {
         private byte[] FpuWriteBlockData = new byte[SIZE_DATA_BLOCK];
         private bool blnConnectProgramStartFlag = false;
         private readonly object lockObject = new object();
+        private bool blnAnswered = false;
         #endregion メンバ変数
 
         #region IPアドレス設定
@@ -1037,6 +1038,7 @@ namespace NRMP {
                         break;
                 }
                 //待機中の処理へ通知
+                blnAnswered = true;
                 System.Threading.Monitor.PulseAll(lockObject);
             }
             finally
@@ -1135,6 +1137,7 @@ namespace NRMP {
 
                 //受信時のOpeCode判別の為に使用
                 TxOpeCode = OpeCode;
+                blnAnswered = false;
 
                 //データ長設定
                 BinToLittleEndian2byte(TxData, 10, Length);
@@ -1594,8 +1597,9 @@ namespace NRMP {
         {
             lock (lockObject)
             {
-                if (System.Threading.Monitor.Wait(lockObject, msec))
+                if (blnAnswered || System.Threading.Monitor.Wait(lockObject, msec))
                 {
+                    blnAnswered = false;
                     return true;
                 }
                 return false;

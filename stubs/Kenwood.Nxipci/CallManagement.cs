@@ -55,6 +55,18 @@ namespace Kenwood.Nxipci.CallManagement
             return cc;
         }
 
+        /// <summary>Ends every live context: the connection that carried them is closed.</summary>
+        internal void EndAll()
+        {
+            CallContext[] live;
+            lock (contexts)
+            {
+                live = contexts.Where(c => !c.IsRemoved).ToArray();
+                contexts.Clear();
+            }
+            foreach (CallContext cc in live) cc.End();
+        }
+
         internal CallContext Find(int destId, SubscriberType type, IpEndPoint site)
         {
             lock (contexts)

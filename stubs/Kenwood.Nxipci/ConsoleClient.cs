@@ -105,6 +105,7 @@ namespace Kenwood.Nxipci
             if (udp == null) return ReturnCode.NotOpened;
             udp.Close();
             udp = null;
+            CallAgent.EndAll();
             return ReturnCode.Success;
         }
 
