@@ -61,7 +61,7 @@ namespace NrmpDevice
             Console.WriteLine("channel {0}, network password {1}, read password {2}, overwrite password {3}",
                 channel, Text(netPass), Text(readPass), Text(writePass));
             Console.WriteLine("common info {0}, model info {1}, image {2} bytes, sum {3:X4}",
-                Text(commonInfo), Text(modelInfo), image.Length, Sum(image, image.Length));
+                Text(commonInfo), Text(modelInfo), image.Length, Sum(image));
 
             TcpListener listener = new TcpListener(IPAddress.Parse(address), PORT);
             listener.Start();
@@ -86,8 +86,8 @@ namespace NrmpDevice
             byte[] header = new byte[12];
             while (ReadFully(stream, header, 12))
             {
-                byte[] key = Key(header[6], header[7], 12 + 65535);
                 bool encrypted = header[4] + header[5] * 256 != 1;
+                byte[] key = encrypted ? Key(header[6], header[7], 12 + 65535) : null;
                 byte[] plainHeader = (byte[])header.Clone();
                 if (encrypted) Xor(plainHeader, 8, 12, key);
                 int length = Le16(plainHeader, 10);
@@ -129,7 +129,7 @@ namespace NrmpDevice
                     return Result(ERR_NO, opcode == 0x0040 ? commonInfo : modelInfo);
                 case 0x0042: // read preparation: ident, total length, sum
                     if (Le16(p, 2) != channel) return Result(ERR_TARGETING);
-                    return Result(ERR_NO, Field(++ident, 2), Field(image.Length, 4), Field(Sum(image, image.Length), 2));
+                    return Result(ERR_NO, Field(++ident, 2), Field(image.Length, 4), Field(Sum(image), 2));
                 case 0x0044: // read block: ident, offset, length, data
                 {
                     int offset = Le32(p, 2), length = Le16(p, 6);
@@ -148,11 +148,11 @@ namespace NrmpDevice
                     return Result(ERR_NO, Field(ident, 2));
                 }
                 case 0x0046: // write run: stored only when length and sum match
-                    if (writeBuffer == null || Le16(p, 0) != ident || Le32(p, 2) != writeBuffer.Length || Le16(p, 6) != Sum(writeBuffer, writeBuffer.Length))
+                    if (writeBuffer == null || Le16(p, 0) != ident || Le32(p, 2) != writeBuffer.Length || Le16(p, 6) != Sum(writeBuffer))
                         return Result(ERR_DATA_INTERGRITY, Field(ident, 2));
                     image = writeBuffer;
                     writeBuffer = null;
-                    Console.WriteLine("image written: {0} bytes, sum {1:X4}", image.Length, Sum(image, image.Length));
+                    Console.WriteLine("image written: {0} bytes, sum {1:X4}", image.Length, Sum(image));
                     return Result(ERR_NO, Field(ident, 2));
                 default:
                     return Result(ERR_OPCODE);
@@ -186,10 +186,10 @@ namespace NrmpDevice
             for (int i = from; i < to; i++) data[i] ^= key[i];
         }
 
-        static int Sum(byte[] data, int length)
+        static int Sum(byte[] data)
         {
             ushort sum = 0;
-            for (int i = 0; i < length; i++) sum += data[i];
+            foreach (byte b in data) sum += b;
             return sum;
         }
 
