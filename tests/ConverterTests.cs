@@ -58,6 +58,11 @@ public class ConverterTests : IDisposable
 
         Assert.EndsWith("f001\\", Run("fw.hex", hex));
         Assert.Equal(expected, Output("f001", "binary_firmware.bin"));
+
+        // Lines after the closing line are not read.
+        Assert.EndsWith("f002\\", Run("fw.hex", hex.Concat(new[] { "$MORE" }).ToArray()));
+        Assert.Equal(expected, Output("f002", "binary_firmware.bin"));
+        Assert.Equal("!KPT-100 FIRMWARE\r\n%SEG1\r\n@2790\r\n", Encoding.ASCII.GetString(Output("f002", "FirmCheck.bin")));
     }
 
     [Fact]
@@ -67,6 +72,8 @@ public class ConverterTests : IDisposable
         Assert.Equal("Can't open the firmware file.", Run("missing.hex"));
         Assert.Equal("Address is Wrong or Break Buffer.", Run("fw.hex", "!X", "%S", Rec(0, 4, 8, 0), Rec(0x10, 0, 1, 2), Rec(0, 0, 3, 4), Rec(0, 1), "$END"));
         Assert.Equal("Data length is Wrong.", Run("fw.hex", "!X", "%S", Rec(0, 4, 8, 0), Rec(0, 0, 1, 2), Rec(0, 1), Rec(0, 4, 8, 1), Rec(0, 0, 1, 2, 3, 4), Rec(0, 1), "$END"));
+        // A segment with a gap spans more bytes than its records hold.
+        Assert.Equal("Data length is Wrong.", Run("fw.hex", "!X", "%S", Rec(0, 4, 8, 0), Rec(0, 0, 1, 2), Rec(0, 4, 8, 1), Rec(0, 0, 3, 4), Rec(0, 1), "$END"));
 
         string folder = Run("fw.hex", Rec(0, 4, 8, 0), Rec(0, 0, Range(0, 16)), Rec(0, 1), "$END");
         Assert.Equal(Bytes("#bin $08000000 &00000010\r\n\r\n", Range(0, 16)).Concat(Bytes("\r\n\r\n#end\r\n$END\r\n#end\r\n#EOF\r\n")).ToArray(),

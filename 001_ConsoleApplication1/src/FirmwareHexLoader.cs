@@ -129,8 +129,8 @@ namespace ConsoleApplication1
         private int g_mem_block_num                     = 8;            // ブロック数
 
         /// <summary>
-        /// Byte count of the current block after its last write; the end-record handler copies this
-        /// many bytes out.
+        /// Extent of the current block after its last write, from its start address to the end of
+        /// its highest record; the end-record handler copies this many bytes out.
         /// </summary>
         private uint all_bin                            = 0;            // binファイルのサイズを入れる
 
@@ -441,6 +441,7 @@ namespace ConsoleApplication1
 
             bool ret_bool = false;
             uint line_num = 0;                          //データ行番号
+            bool file_end = false;                      // set by the closing line
 
             // i records what came last: 2 at file start, 0 after a '!' or '%' line, 1 after a data
             // line. c becomes 1 after a '!' line and 2 once the first '%' line after it has gone
@@ -515,7 +516,7 @@ namespace ConsoleApplication1
 
             try
             {
-                while ((data_str = sr.ReadLine()) != null && line_num >= 0)
+                while (!file_end && (data_str = sr.ReadLine()) != null && line_num >= 0)
                 {
                     if ("" != data_str)
                     {              
@@ -591,7 +592,7 @@ namespace ConsoleApplication1
                                 if (data_end_record)
                                 {
                                     int block_mode = 1;
-                                    // all_bin is the current block's byte count after its last
+                                    // all_bin is the current block's address span after its last
                                     // write.
                                     uint bin_size = all_bin;
                                     int out_size = Convert.ToInt32(bin_size);
@@ -816,8 +817,7 @@ namespace ConsoleApplication1
 
                                 // Any other non-empty line ends the output: the line, end marker
                                 // and EOF marker are written, then the file is closed and read
-                                // back for its checksum. A later line that writes output would hit
-                                // the closed writer.
+                                // back for its checksum. Lines after it are not read.
                                 byte[] write_text4 = enc.GetBytes(data_str);
                                 binary_firmware.Write(write_text4);
                                 binary_firmware.Write(ENTER_CODE);
@@ -869,6 +869,7 @@ namespace ConsoleApplication1
                                 ret_bool = true;
                                 test.Close();
                                 write.Close();
+                                file_end = true;
                                 break;
                         }
                     }
@@ -883,9 +884,10 @@ namespace ConsoleApplication1
             finally
             {
                 
-                // Disposes the output writer even when a step throws; after the closing line it is
-                // already closed, and disposing it again has no effect.
+                // Disposes the output writers even when a step throws; after the closing line they are
+                // already closed, and disposing them again has no effect.
                 if (binary_firmware != null) ((IDisposable)binary_firmware).Dispose();
+                if (write != null) ((IDisposable)write).Dispose();
             }
             // Returns completed blocks to the stage state they had right after their end records.
             ReSet_MemBlockInfo(1);
@@ -958,6 +960,7 @@ namespace ConsoleApplication1
                                 now_mem.SetStartAddress(g_now_memmap_block, low_addr);           // set start_address
                                 now_mem.SetUseStatus(g_now_memmap_block, Mem_Map.D_MEMMAP_WR);
                                 now_mem.MakeMemMapArea(g_now_memmap_block);
+                                all_bin = 0;
                             }
 
                             uint blockSize = now_mem.GetStorageSize(g_now_memmap_block) + (uint)get_size;
@@ -967,9 +970,9 @@ namespace ConsoleApplication1
                             // 16. An address below the start wraps the uint, so the copy throws
                             // and the buffer error follows.
                             lAddr = low_addr - now_mem.GetStartAddress(g_now_memmap_block);
-                            // all_bin follows the block's running byte count, not its address
-                            // span.
-                            all_bin = blockSize;
+                            // all_bin follows the block's address span, so a gap or a later upper
+                            // address keeps its bytes and no longer matches the first pass's count.
+                            all_bin = Math.Max(all_bin, lAddr + (uint)get_size);
                             now_mem.SetMemMapData(data_offset, (int)lAddr, get_size, g_now_memmap_block);
 
 
@@ -1188,8 +1191,9 @@ namespace ConsoleApplication1
                 ReInit_MemBlockInfo(1);
             }
 			
-            // Ends the process with exit code 0, so no caller code after Error_Check runs.
-            Environment.Exit(0);
+            // Ends the process with the error number as its exit code, so no caller code after
+            // Error_Check runs.
+            Environment.Exit(err);
         }
 
     }//firm_record

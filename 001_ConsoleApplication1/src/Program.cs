@@ -4,7 +4,7 @@
  * exception is routed to a handler that prints a fixed message, waits for input and exits. Below a
  * fixed subfolder of the temp path, the first missing numbered folder from f000 to f098 is created
  * and handed to FirmwareHexLoader, which writes its two output files there. Every exit path
- * returns 0, including errors.
+ * here returns 0, including errors; the converter's checked errors exit with their error number.
  */
 using System;
 using System.Text;
