@@ -2,6 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using NRMP;
 using Xunit;
 
@@ -80,6 +84,35 @@ public class NrmpTests : IClassFixture<NrmpDeviceFixture>
         FpunetK5 none = new FpunetK5();
         none.K5SetTargetAddr("127.0.0.2");
         Assert.Equal(ERR_COMMNICATION, none.K5StartServerConnect(true));
+    }
+
+    [Fact]
+    public void TakesAnAnswerThatArrivesInPieces()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.3"), 51003);
+        listener.Start();
+        Task peer = Task.Run(() =>
+        {
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                NetworkStream stream = client.GetStream();
+                byte[] request = new byte[14];
+                for (int n = 0; n < request.Length; n += stream.Read(request, n, request.Length - n)) { }
+                byte[] answer = { 0x4e, 0x52, 0x4d, 0x50, 1, 0, request[6], request[7], 0x20, 0x80, 2, 0, 0, 0 };
+                stream.Write(answer, 0, 6);
+                Thread.Sleep(300);
+                stream.Write(answer, 6, answer.Length - 6);
+                stream.Read(request, 0, request.Length);
+            }
+        });
+        FpunetK5 k5 = new FpunetK5();
+        k5.K5SetTargetAddr("127.0.0.3");
+        k5.K5SetTimeout(3000);
+        Assert.Equal(0, k5.K5StartServerConnect(false));
+        Assert.Equal(0, k5.K5StartPcprogMode());
+        k5.K5EndServerConnect();
+        peer.Wait();
+        listener.Stop();
     }
 
     [Fact]

@@ -795,11 +795,6 @@ namespace NRMP {
 
                 int intSeqCode = LittleEndian2byteToBin(message, 6);
 
-                //回答シーケンス番号比較
-                if (intSeqCode != TxSeqCode)
-                {
-                    RxAnsError = ERROR_NRMP.ERR_DATA_INTERGRITY;
-                }
                 int intEncode = LittleEndian2byteToBin(message, 4);
 
                 //返答データの暗号化フラグ確認
@@ -1036,6 +1031,11 @@ namespace NRMP {
                     default:
                         RxAnsError = ERROR_NRMP.ERR_DATA_TYPE;
                         break;
+                }
+                //回答シーケンス番号比較
+                if (intSeqCode != TxSeqCode)
+                {
+                    RxAnsError = ERROR_NRMP.ERR_DATA_INTERGRITY;
                 }
                 //待機中の処理へ通知
                 blnAnswered = true;

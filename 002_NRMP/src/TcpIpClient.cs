@@ -120,6 +120,8 @@ namespace NRMP
                         if (!RunConnected)
                         {
                             //接続エラー
+                            ap.client.Close();
+                            connectResetEvent.Close();
                             return false;
                         }
                         //パソコンが受信ポートを開きます。待ち受け開始
@@ -196,7 +198,7 @@ namespace NRMP
             {
                 if (ap.client != null)
                 {
-                    stream.Close();
+                    stream?.Close();
                     ap.client.Close();
                     connectResetEvent.Close();
                     blnOpenFlag = false; //ポートは閉じている
@@ -265,7 +267,7 @@ namespace NRMP
                 int intSize = stream.EndRead(ar);
                 if (0 < intSize)
                 {
-                    RxCallBackBuff.AddRange(param.readbuf); 	//リストにデータを追加
+                    RxCallBackBuff.AddRange(new ArraySegment<byte>(param.readbuf, 0, intSize)); 	//リストにデータを追加
                     intReadLength += intSize;                   //受信したバイト長を加算
 
                     //パケットのデータ長を確認
@@ -273,10 +275,10 @@ namespace NRMP
                     int intSearchLength = Math.Min(intReadLength, param.readbuf.Length);
                     for (int i = 0; i < intSearchLength - 4; i++)
                     {
-                        if ((param.readbuf[i + 0] == 'N') &&		//header_star
-                            (param.readbuf[i + 1] == 'R') &&
-                            (param.readbuf[i + 2] == 'M') &&
-                            (param.readbuf[i + 3] == 'P') )
+                        if ((RxCallBackBuff[i + 0] == 'N') &&		//header_star
+                            (RxCallBackBuff[i + 1] == 'R') &&
+                            (RxCallBackBuff[i + 2] == 'M') &&
+                            (RxCallBackBuff[i + 3] == 'P') )
                         {
                             intStxPos = i;							//stxの位置
                             break;
@@ -289,7 +291,7 @@ namespace NRMP
                         readDataBuf = RxCallBackBuff.ToArray();
 
                         //規程のヘッダーサイズよりデータが多いか？
-                        if (param.readbuf.Length > (intStxPos + NRMP_HEADER_SIZE - 1))
+                        if (intReadLength > (intStxPos + NRMP_HEADER_SIZE - 1))
                         {
                             if (readDataBuf[intStxPos + 5] * 256 + readDataBuf[intStxPos + 4] != 1)
                             {
@@ -312,7 +314,7 @@ namespace NRMP
                         } //規程のヘッダーサイズよりデータが多いか？
 
                         // ヘッダーの評価
-                        if (rx_data_size + NRMP_HEADER_SIZE >= intReadLength)
+                        if (intReadLength >= rx_data_size + NRMP_HEADER_SIZE)
                         {
                             //ヘッダーを読み出した場合
                             RxCallBackBuff.Clear();
