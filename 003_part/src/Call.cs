@@ -64,7 +64,7 @@ internal partial class Call
             vocoder.sizeData = audio.Length + vocoder.sizeData;
             vocoder.beforeVocoder = (vocoder.sizeData / 320) + vocoder.beforeVocoder;
             vocoder.sizeData = vocoder.sizeData % 320;
-            _vocoder.WriteSpeechData(audio, audio.Length);
+            vocoder.WriteSpeechData(audio, audio.Length);
         }
     }
 
