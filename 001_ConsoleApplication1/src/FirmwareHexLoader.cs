@@ -884,8 +884,8 @@ namespace ConsoleApplication1
             finally
             {
                 
-                // Disposes the output writers even when a step throws; after the closing line they are
-                // already closed, and disposing them again has no effect.
+                // Disposes the output writers even when a step throws; after the closing line they
+                // are already closed, and disposing them again has no effect.
                 if (binary_firmware != null) ((IDisposable)binary_firmware).Dispose();
                 if (write != null) ((IDisposable)write).Dispose();
             }
@@ -970,8 +970,8 @@ namespace ConsoleApplication1
                             // 16. An address below the start wraps the uint, so the copy throws
                             // and the buffer error follows.
                             lAddr = low_addr - now_mem.GetStartAddress(g_now_memmap_block);
-                            // all_bin follows the block's address span, so a gap or a later upper
-                            // address keeps its bytes and no longer matches the first pass's count.
+                            // all_bin follows the block's address span, so a segment with a gap no
+                            // longer matches the first pass's byte count.
                             all_bin = Math.Max(all_bin, lAddr + (uint)get_size);
                             now_mem.SetMemMapData(data_offset, (int)lAddr, get_size, g_now_memmap_block);
 
