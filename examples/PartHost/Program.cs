@@ -1,5 +1,5 @@
 /*
- * Example host: plays the dispatcher that calls 003_part's Module1 functions. It starts up with the
+ * Example host: plays the dispatcher that calls part's Module1 functions. It starts up with the
  * settings from its arguments, prints what the callbacks deliver, and runs one command a line from
  * standard input; shutdown at the end of input.
  * Usage: PartHost LOCALPORT SITEPORT CONSOLEID GROUPS VOCODERS [LOGLEVEL [SYSTEMTYPE RANDECODE]]

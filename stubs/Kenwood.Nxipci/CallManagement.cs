@@ -1,5 +1,5 @@
 /*
- * REPLACEMENT for the Kenwood.Nxipci client library (its call contexts), written from 003_part's
+ * REPLACEMENT for the Kenwood.Nxipci client library (its call contexts), written from part's
  * calls. A context follows one call with the site; its requests go out as datagrams through the
  * ConsoleClient that made it (the words are listed in ConsoleClient.cs).
  */

@@ -1,5 +1,5 @@
 /*
- * REPLACEMENT for the Kenwood.Nxipci client library, written from 003_part's calls; it is not the
+ * REPLACEMENT for the Kenwood.Nxipci client library, written from part's calls; it is not the
  * real client. It talks to the site over UDP in plain text datagrams, and the site is played by
  * whoever sends it datagrams (a test, or a person with any UDP tool).
  *

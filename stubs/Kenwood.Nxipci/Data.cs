@@ -1,6 +1,6 @@
 /*
  * REPLACEMENT for the Kenwood.Nxipci client library (its value types, enums and event data), written
- * from 003_part's calls. The site it talks to is played by whoever sends it datagrams.
+ * from part's calls. The site it talks to is played by whoever sends it datagrams.
  */
 using System;
 using Kenwood.Nxipci.CallManagement;

@@ -1,5 +1,5 @@
 /*
- * STAND-IN for the hardware vocoder library that 003_part's Module1 binds. It is not a vocoder: each
+ * STAND-IN for the hardware vocoder library that part's Module1 binds. It is not a vocoder: each
  * "vocoder" is a pair of byte queues, so speech written in comes out unchanged as channel data and
  * channel data written in comes out unchanged as speech. Nothing is invented.
  *
