@@ -31,10 +31,10 @@ public partial class Manager
         this._connection.GpsIntervalInformationReceived += this.cbGPSIntervalResponseReceive;
         this._connection.EmergencyCallReceived += this.cbEmergencyCallReceived;
         this._connection.StatusReceived += this.cbStatusReceived;
-        this.cx = 0;
-        this.cy = 0;
-        this.cz = 0;
-        this.da = 0;
+        this.cbRTP = 0;
+        this.cbTMP = 0;
+        this.cbLP = 0;
+        this.cbNotice = 0;
     }
 
     public unsafe int open(CKenwoodNexedgeStartupInfo* info)

@@ -10,18 +10,18 @@ public partial class Manager
     #region host callbacks
     // The host's callbacks from the startup info, as function pointers; 0 when not set.
     internal long cbRCP;    // call notices (RcpCallback); KenwoodNexedgeStopService(0) sets it to 0
-    private long cx;        // a call's audio (RtpCallback)
-    private long cy;        // short messages (TmpCallback)
-    private long cz;        // GPS data and interval answers (LpCallback)
-    private long da;        // status and emergency notices (NoticeCallback)
+    private long cbRTP;     // a call's audio (RtpCallback)
+    private long cbTMP;     // short messages (TmpCallback)
+    private long cbLP;      // GPS data and interval answers (LpCallback)
+    private long cbNotice;  // status and emergency notices (NoticeCallback)
 
     private unsafe void setCallbacks(CKenwoodNexedgeStartupInfo* info)
     {
         this.cbRCP = info->rcpCallback;
-        this.cx = info->rtpCallback;
-        this.cy = info->tmpCallback;
-        this.cz = info->lpCallback;
-        this.da = info->noticeCallback;
+        this.cbRTP = info->rtpCallback;
+        this.cbTMP = info->tmpCallback;
+        this.cbLP = info->lpCallback;
+        this.cbNotice = info->noticeCallback;
     }
 
     private static T callback<T>(long pointer)
@@ -42,7 +42,7 @@ public partial class Manager
 
     internal unsafe void sendAudioToHost(byte[] audio, int callId)
     {
-        RtpCallback rtp = callback<RtpCallback>(this.cx);
+        RtpCallback rtp = callback<RtpCallback>(this.cbRTP);
         if (rtp != null)
         {
             fixed (byte* buffer = audio)
@@ -94,7 +94,7 @@ public partial class Manager
     {
         logDebug("Manager: message received (sourceId: {0}, destId: {1})", e.SourceID, e.DestID);
 
-        TmpCallback tmp = callback<TmpCallback>(this.cy);
+        TmpCallback tmp = callback<TmpCallback>(this.cbTMP);
         if (tmp != null)
         {
             byte[] text = new byte[e.Data.Length + 1];
@@ -110,7 +110,7 @@ public partial class Manager
     {
         logDebug("Manager: gps data received (sourceId: {0})", e.SourceID);
 
-        LpCallback lp = callback<LpCallback>(this.cz);
+        LpCallback lp = callback<LpCallback>(this.cbLP);
         if (lp != null)
         {
             fixed (byte* data = e.Data)
@@ -124,7 +124,7 @@ public partial class Manager
     {
         logDebug("Manager: gps interval received (sourceId: {0}, interval: {1})", e.SourceID, e.Interval);
 
-        LpCallback lp = callback<LpCallback>(this.cz);
+        LpCallback lp = callback<LpCallback>(this.cbLP);
         if (lp != null)
         {
             lp(1, e.SourceID, e.Interval, null, 0);
@@ -138,7 +138,7 @@ public partial class Manager
 
         this.setEmergencyCallInfo(cc, e.VoiceCallType);
 
-        NoticeCallback notice = callback<NoticeCallback>(this.da);
+        NoticeCallback notice = callback<NoticeCallback>(this.cbNotice);
         if (notice != null)
         {
             notice(1, cc.DestSubID ?? cc.DestID, cc.DestID, (int)e.VoiceCallType);
@@ -149,7 +149,7 @@ public partial class Manager
     {
         logDebug("Manager: status received (sourceId: {0}, status: {1})", e.SourceID, e.Status);
 
-        NoticeCallback notice = callback<NoticeCallback>(this.da);
+        NoticeCallback notice = callback<NoticeCallback>(this.cbNotice);
         if (notice != null)
         {
             notice(0, e.SourceID, AppData.getInstance().consoleId, e.Status);
