@@ -52,17 +52,17 @@ public partial class Manager
             AppData appData = AppData.getInstance();
             if (!appData.init(info))
             {
-                return -2;
+                return (int)CReturnCode.ParameterError;
             }
             this.setCallbacks(info);
             this.initConnect();
             int result = this.vocodersManager.open(appData.vocoders, appData.logLevelVocoders);
-            if (result != -1)
+            if (result != (int)CReturnCode.Success)
             {
                 return result;
             }
             int error = this.connect();
-            if (error != -1)
+            if (error != (int)CReturnCode.Success)
             {
                 this.vocodersManager.close();
                 return error;
@@ -71,7 +71,7 @@ public partial class Manager
 
         logDebug("Manager: open: OK");
 
-        return -1;
+        return (int)CReturnCode.Success;
     }
 
     public void close()
@@ -114,9 +114,9 @@ public partial class Manager
         {
             try
             {
-                byte[] data = new byte[(int)size];
-                IntPtr source = new IntPtr((void*)buffer);
-                System.Runtime.InteropServices.Marshal.Copy(source, data, 0, (int)size);
+                byte[] data = new byte[size];
+                IntPtr source = new IntPtr(buffer);
+                System.Runtime.InteropServices.Marshal.Copy(source, data, 0, size);
 
                 call.sendAudio(data);
             }
@@ -151,7 +151,7 @@ public partial class Manager
 
         logDebug("Manager: close call: OK");
 
-        return -1;
+        return (int)CReturnCode.Success;
     }
 
     public int rcpCallReject(byte callType, int targetId)
@@ -170,7 +170,7 @@ public partial class Manager
                 break;
             default:
                 logDebug("Manager: call reject failed (error: invalid call type ({0}))", callType);
-                return -2;
+                return (int)CReturnCode.ParameterError;
         };
 
         CallContext cc = this._connection.CallAgent.GetContext(targetId, subscriberType);
@@ -224,19 +224,15 @@ public partial class Manager
     {
         byte* end = msg;
 
-        if (*end != 0)
+        while (*end != 0)
         {
-            do
-            {
-                end++;
-            }
-            while (*end != 0);
+            end++;
         }
 
         int count = (int)(end - msg);
         byte[] data = new byte[count];
 
-        IntPtr source = new IntPtr((void*)msg);
+        IntPtr source = new IntPtr(msg);
         System.Runtime.InteropServices.Marshal.Copy(source, data, 0, count);
 
         return this._connection.ShortMessageCall(deliveryInfo, data);
@@ -371,7 +367,7 @@ public partial class Manager
     #region logging
     private static void logDebug(string message)
     {
-        if (4 <= (int)Logger.getInstance().getLevel())
+        if (Logger.getInstance().getLevel() >= Logger.Level.L_DEBUG)
         {
             Logger.getInstance().write(Logger.Level.L_DEBUG, message);
         }
@@ -379,7 +375,7 @@ public partial class Manager
 
     private static void logDebug(string format, params object[] args)
     {
-        if (4 <= (int)Logger.getInstance().getLevel())
+        if (Logger.getInstance().getLevel() >= Logger.Level.L_DEBUG)
         {
             Logger.getInstance().write(Logger.Level.L_DEBUG, string.Format(format, args));
         }
@@ -387,7 +383,7 @@ public partial class Manager
 
     private static void logError(string format, params object[] args)
     {
-        if (1 <= (int)Logger.getInstance().getLevel())
+        if (Logger.getInstance().getLevel() >= Logger.Level.L_ERROR)
         {
             Logger.getInstance().write(Logger.Level.L_ERROR, string.Format(format, args));
         }
@@ -550,7 +546,7 @@ public partial class Manager
 
         logDebug("Manager: connect: OK");
 
-        return -1;
+        return (int)CReturnCode.Success;
     }
     #endregion
 
@@ -703,7 +699,7 @@ public partial class Manager
 
         lock (calls)
         {
-            this.calls.RemoveAll(new Predicate<Call>(isRemovedCall));
+            this.calls.RemoveAll(isRemovedCall);
         }
 
         logDebug("Manager: clear removed calls: OK");
@@ -775,9 +771,7 @@ public partial class Manager
 
         if (cc == null)
         {
-            ConsoleInformation consoleInformation;
-            byte? ranEncode = new byte?(d.ranEncode);
-            consoleInformation = new ConsoleInformation(siteInfo, ranEncode);
+            ConsoleInformation consoleInformation = new ConsoleInformation(siteInfo, d.ranEncode);
 
             Kenwood.Nxipci.ReturnCode returnCode = this._connection.LdmStart(consoleInformation, deliveryInformation);
             if (returnCode != Kenwood.Nxipci.ReturnCode.Success)
@@ -814,9 +808,7 @@ public partial class Manager
         CallContext cc = this._connection.CallAgent.GetContext(targetId, SubscriberType.Unit, siteInformation);
         if (cc == null)
         {
-            ConsoleInformation consoleInformation;
-            byte? ranEncode = new byte?(d.ranEncode);
-            consoleInformation = new ConsoleInformation(siteInfo, ranEncode);
+            ConsoleInformation consoleInformation = new ConsoleInformation(siteInfo, d.ranEncode);
             Kenwood.Nxipci.ReturnCode returnCode = this._connection.LdmStart(consoleInformation, deliveryInformation);
             if (returnCode != Kenwood.Nxipci.ReturnCode.Success)
             {
@@ -852,9 +844,7 @@ public partial class Manager
         CallContext cc = this._connection.CallAgent.GetContext(targetId, SubscriberType.Unit, siteInformation);
         if (cc == null)
         {
-            ConsoleInformation consoleInformation;
-            byte? ranEncode = new byte?(d.ranEncode);
-            consoleInformation = new ConsoleInformation(siteInfo, ranEncode);
+            ConsoleInformation consoleInformation = new ConsoleInformation(siteInfo, d.ranEncode);
             Kenwood.Nxipci.ReturnCode returnCode = this._connection.LdmStart(consoleInformation, deliveryInformation);
             if (returnCode != Kenwood.Nxipci.ReturnCode.Success)
             {
@@ -886,8 +876,7 @@ public partial class Manager
 
         EmergencyCallInfo emergencyCallInfo = new EmergencyCallInfo(cc);
         emergencyCallInfo.voiceCallType = voiceCallType;
-        DateTime dateTime = System.DateTime.Now;
-        emergencyCallInfo.time = dateTime;
+        emergencyCallInfo.time = DateTime.Now;
 
         lock (this.emergencyCallInfos)
         {
@@ -961,19 +950,7 @@ public partial class Manager
         {
             this.destId = cc.DestID;
             this.destSubscriberType = cc.DestSubscriberType;
-            int subId;
-            int? nullableSubId = cc.DestSubID;
-            if (nullableSubId != null)
-            {
-                nullableSubId = cc.DestSubID;
-                subId = nullableSubId.Value;
-            }
-            else
-            {
-                subId = -1;
-            }
-
-            this.destSubId = subId;
+            this.destSubId = cc.DestSubID ?? -1;
         }
 
         public bool Equals(EmergencyCallInfo info)

@@ -166,7 +166,7 @@ public partial class Manager
         if (!getSubscriberType(callType, out subscriberType))
         {
             logDebug("Manager: call request failed (error: invalid call type ({0}))", callType);
-            return -2;
+            return (int)CReturnCode.ParameterError;
         }
 
         Call call = this.getCallByTarget(subscriberType, targetId, 0);
@@ -236,7 +236,7 @@ public partial class Manager
         if (!getSubscriberType(callType, out subscriberType))
         {
             logDebug("Manager: call accept failed (error: invalid call type ({0}))", callType);
-            return -2;
+            return (int)CReturnCode.ParameterError;
         }
 
         CallContext cc = this._connection.CallAgent.GetContext(targetId, subscriberType);
