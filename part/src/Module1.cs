@@ -54,14 +54,14 @@ internal class Module1
     internal static extern void Sleep(uint milliseconds);
     internal static unsafe int KenwoodNexedgeStartup(CKenwoodNexedgeStartupInfo* info)
     {
-        Logger.getInstance().init((Logger.Level)(*(byte*)((byte*)info + 38)));
+        Logger.getInstance().init((Logger.Level)info->logLevel);
         return Manager.getInstance().open(info);
     }
     internal static void KenwoodNexedgeShutdown()
     {
         Manager.getInstance().close();
     }
-    internal static unsafe void KenwoodNexedgeStopService(byte service)
+    internal static void KenwoodNexedgeStopService(byte service)
     {
         if (service == 0)
         {
@@ -110,64 +110,44 @@ internal class Module1
     }
     internal static unsafe void initCallContext(CKenwoodNexedgeCallContext* cc1, Kenwood.Nxipci.CallManagement.CallContext cc2)
     {
-        *(int*)cc1 = cc2.CallContextId;
-        *(sbyte*)((byte*)cc1 + 4) = (sbyte)cc2.CallType;
-        *(sbyte*)((byte*)cc1 + 5) = (sbyte)cc2.CommunicationState;
-        if ((object)cc2.CurrentState is OffHookingState)
+        cc1->id = cc2.CallContextId;
+        cc1->callType = (sbyte)cc2.CallType;
+        cc1->communicationState = (sbyte)cc2.CommunicationState;
+        if (cc2.CurrentState is OffHookingState)
         {
-            *(sbyte*)((byte*)cc1 + 6) = 1;
+            cc1->state = 1;
+        }
+        else if (cc2.CurrentState is RingingState)
+        {
+            cc1->state = 2;
+        }
+        else if (cc2.CurrentState is TransportingState)
+        {
+            cc1->state = 3;
         }
         else
         {
-            if ((object)cc2.CurrentState is RingingState)
-            {
-                *(sbyte*)((byte*)cc1 + 6) = 2;
-            }
-            else
-            {
-                if ((object)cc2.CurrentState is TransportingState)
-                {
-                    *(sbyte*)((byte*)cc1 + 6) = 3;
-                }
-                else
-                {
-                    *(sbyte*)((byte*)cc1 + 6) = 0;
-                }
-            }
+            cc1->state = 0;
         }
-        *(sbyte*)((byte*)cc1 + 7) = (sbyte)cc2.DestSubscriberType;
-        *(int*)((byte*)cc1 + 8) = cc2.DestID;
-        int @int;
-        int? nullable = cc2.DestSubID;
-        if (nullable.HasValue)
+        cc1->destSubscriberType = (sbyte)cc2.DestSubscriberType;
+        cc1->destId = cc2.DestID;
+        cc1->destSubId = cc2.DestSubID ?? -1;
+        cc1->isIncoming = cc2.IsIncoming;
+        cc1->isRemoved = cc2.IsRemoved;
+        cc1->isVoiceCall = cc2.IsVoiceCall;
+        if (cc2.PttContext.CurrentState is ReceiveState)
         {
-            nullable = cc2.DestSubID;
-            @int = nullable.Value;
+            cc1->pttState = 1;
+        }
+        else if (cc2.PttContext.CurrentState is TransmitState)
+        {
+            cc1->pttState = 2;
         }
         else
         {
-            @int = -1;
+            cc1->pttState = 0;
         }
-        *(int*)((byte*)cc1 + 12) = @int;
-        *(bool*)((byte*)cc1 + 16) = cc2.IsIncoming;
-        *(bool*)((byte*)cc1 + 17) = cc2.IsRemoved;
-        *(bool*)((byte*)cc1 + 18) = cc2.IsVoiceCall;
-        if ((object)cc2.PttContext.CurrentState is ReceiveState)
-        {
-            *(sbyte*)((byte*)cc1 + 20) = 1;
-        }
-        else
-        {
-            if ((object)cc2.PttContext.CurrentState is TransmitState)
-            {
-                *(sbyte*)((byte*)cc1 + 20) = 2;
-            }
-            else
-            {
-                *(sbyte*)((byte*)cc1 + 20) = 0;
-            }
-        }
-        *(bool*)((byte*)cc1 + 21) = cc2.PttContext.IsSession;
+        cc1->pttSession = cc2.PttContext.IsSession;
     }
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool isRemovedCall(Call c)
