@@ -45,20 +45,20 @@ class Logger
 
     void writeTitle(Level level, StringBuilder text)
     {
-        sbyte titleChar = (sbyte)'X';
+        char titleChar = 'X';
         switch (level)
         {
-            case Level.L_ERROR: titleChar = (sbyte)'E'; break;
-            case Level.L_WARNING: titleChar = (sbyte)'W'; break;
-            case Level.L_INFO: titleChar = (sbyte)'I'; break;
-            case Level.L_DEBUG: titleChar = (sbyte)'D'; break;
+            case Level.L_ERROR: titleChar = 'E'; break;
+            case Level.L_WARNING: titleChar = 'W'; break;
+            case Level.L_INFO: titleChar = 'I'; break;
+            case Level.L_DEBUG: titleChar = 'D'; break;
         }
 
         DateTime timestamp = DateTime.Now;
         
         text.AppendFormat("{0} KENWOOD NXDN ({1} | {2}): ",
             timestamp.ToString("HH:mm:ss.ffffff"),
-            (char)titleChar,
+            titleChar,
             System.Threading.Thread.CurrentThread.ManagedThreadId);
     }
 }
