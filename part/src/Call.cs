@@ -62,8 +62,8 @@ internal partial class Call
         if (vocoder != null && _audioDirectionType == AudioDirectionType.Transmit)
         {
             vocoder.sizeData = audio.Length + vocoder.sizeData;
-            vocoder.beforeVocoder = (vocoder.sizeData / 320) + vocoder.beforeVocoder;
-            vocoder.sizeData = vocoder.sizeData % 320;
+            vocoder.beforeVocoder = (vocoder.sizeData / FRAME_SIZE) + vocoder.beforeVocoder;
+            vocoder.sizeData = vocoder.sizeData % FRAME_SIZE;
             vocoder.WriteSpeechData(audio, audio.Length);
         }
     }
