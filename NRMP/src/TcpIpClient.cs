@@ -22,32 +22,7 @@ namespace NRMP
         }
         private const string NRMP_HEADER = "NRMP";
         private const int RECEIVE_BUFFER_SIZE = 65535 + 12;
-        EventHandler ClientReceiveEvent;
-        public event EventHandler IpDataReceived
-        {
-            add
-            {
-                EventHandler handler = this.ClientReceiveEvent;
-                EventHandler calculatedHandler;
-                do
-                {
-                    calculatedHandler = handler;
-                    EventHandler newHandler = (EventHandler)Delegate.Combine(calculatedHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.ClientReceiveEvent, newHandler, calculatedHandler);
-                } while (handler != calculatedHandler);
-            }
-            remove
-            {
-                EventHandler handler = this.ClientReceiveEvent;
-                EventHandler calculatedHandler;
-                do
-                {
-                    calculatedHandler = handler;
-                    EventHandler newHandler = (EventHandler)Delegate.Remove(calculatedHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.ClientReceiveEvent, newHandler, calculatedHandler);
-                } while (handler != calculatedHandler);
-            }
-        }
+        public event EventHandler IpDataReceived;
 
         //通信用
         AsyncParam ap;
@@ -297,8 +272,8 @@ namespace NRMP
                             {
                                 Array.Copy(readDataBuf, intStxPos, rx_data_enc, 0, NRMP_HEADER_SIZE); //暗号化ヘッダの抽出
                                 rx_data_dec[6] =
-                                    (byte)((byte)(rx_data_enc[6] + rx_data_enc[7] + (byte)'Y'));
-                                rx_data_dec[7] = (byte)((int)rx_data_dec[6] * 0x47 + 0x07);
+                                    (byte)(rx_data_enc[6] + rx_data_enc[7] + 'Y');
+                                rx_data_dec[7] = (byte)(rx_data_dec[6] * 0x47 + 0x07);
                                 int i;
                                 for (i = 8; i < NRMP_HEADER_SIZE; i++)
                                 {
@@ -320,9 +295,9 @@ namespace NRMP
                             RxCallBackBuff.Clear();
                             intReadDataLength = intReadLength; 	//受信したバッファの長さをコピー
                             intReadLength = 0;					//受信バッファ長を０にする
-                            if (ClientReceiveEvent != null)
+                            if (IpDataReceived != null)
                             {
-                                ClientReceiveEvent(this, System.EventArgs.Empty);
+                                IpDataReceived(this, System.EventArgs.Empty);
                             }
                         }
                     }
