@@ -186,11 +186,11 @@ namespace NRMP {
         public int K5GetTargetAddr(out string addr)
         {
             int ret;
-            bool blullret;
+            bool blnRet;
 
-            blullret = GetIpAddr(out addr);
+            blnRet = GetIpAddr(out addr);
 
-            if (blullret == false)
+            if (blnRet == false)
             {
                 ret = (int)ERROR_NRMP.ERR_DATA_TYPE;
             }
@@ -225,11 +225,11 @@ namespace NRMP {
         public int K5GetTargetChannel(out int channel)
         {
             int ret;
-            bool blullret;
+            bool blnRet;
 
-            blullret = GetIpChannel(out channel);
+            blnRet = GetIpChannel(out channel);
 
-            if (blullret == false)
+            if (blnRet == false)
             {
                 ret = (int)ERROR_NRMP.ERR_DATA_TYPE;
             }
@@ -264,11 +264,11 @@ namespace NRMP {
         public int K5GetTimeout(out int msec)
         {
             int ret;
-            bool blullret;
+            bool blnRet;
 
-            blullret = GetTime(out msec);
+            blnRet = GetTime(out msec);
 
-            if (blullret == false)
+            if (blnRet == false)
             {
                 ret = (int)ERROR_NRMP.ERR_DATA_TYPE;
             }
@@ -322,11 +322,11 @@ namespace NRMP {
         public int K5GetNetPassword(out byte[] pass)
         {
             int ret;
-            bool blullret;
+            bool blnRet;
 
-            blullret = GetNetworkPass(out pass);
+            blnRet = GetNetworkPass(out pass);
 
-            if (blullret == false)
+            if (blnRet == false)
             {
                 ret = (int)ERROR_NRMP.ERR_DATA_TYPE;
             }
