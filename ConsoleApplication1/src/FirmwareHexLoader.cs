@@ -161,7 +161,7 @@ namespace ConsoleApplication1
                 // short or non-hex record is reported, g_offset is left unchanged and false is
                 // returned.
                 str_offset = addr_record.Substring(D_REC_DATA_SEG_ADDR_POS, D_REC_DATA_ADDR_SIZE);
-                tmp_offset = Convert.ToUInt32(str_offset, D_BIT_SHIFT_16);
+                tmp_offset = Convert.ToUInt32(str_offset, D_CHANGE_HEX_VALUE);
                 g_offset = g_offset_upper + (tmp_offset << D_BIT_SHIFT_4);
             }
 
@@ -187,8 +187,8 @@ namespace ConsoleApplication1
                 // 0800 gives g_offset 0x08000000; storing it in g_offset_upper too lets later type
                 // 02 records build on it.
                 str_offset = addr_record.Substring(D_REC_DATA_SEG_ADDR_POS, D_REC_DATA_ADDR_SIZE);
-                tmp_offset = Convert.ToUInt32(str_offset, D_BIT_SHIFT_16);
-                g_offset = tmp_offset<<16;
+                tmp_offset = Convert.ToUInt32(str_offset, D_CHANGE_HEX_VALUE);
+                g_offset = tmp_offset << D_BIT_SHIFT_16;
                 g_offset_upper = g_offset;
             }
             catch (Exception Exp)
@@ -210,7 +210,7 @@ namespace ConsoleApplication1
             {
                 // Eight digits at index 8 form the whole 32-bit value, so 0000ABCD gives 0xABCD.
                 tmp_offset      = addr_record.Substring(D_REC_DATA_SEG_ADDR_POS, D_REC_DATA_ST_ADDR_SIZE);
-                g_now_addr      = Convert.ToUInt32(tmp_offset, D_BIT_SHIFT_16);
+                g_now_addr      = Convert.ToUInt32(tmp_offset, D_CHANGE_HEX_VALUE);
             }
             catch (Exception Exp)
             {
@@ -287,7 +287,7 @@ namespace ConsoleApplication1
             try
             {
                 str_offset = addr_record.Substring(D_REC_DATA_SEG_ADDR_POS, D_REC_DATA_ADDR_SIZE);
-                tmp_offset = Convert.ToUInt32(str_offset, D_BIT_SHIFT_16);
+                tmp_offset = Convert.ToUInt32(str_offset, D_CHANGE_HEX_VALUE);
                 g_offset = g_offset_upper + (tmp_offset << D_BIT_SHIFT_4);
             }
 
@@ -364,7 +364,7 @@ namespace ConsoleApplication1
                                     data = tsize - osize;
                                     osize = tsize;
 
-                                    string fc = System.Convert.ToString(data, 16);
+                                    string fc = System.Convert.ToString(data, D_CHANGE_HEX_VALUE);
 
                                     for (int i = fc.Length; i < 8; i++)
                                     {
@@ -392,7 +392,7 @@ namespace ConsoleApplication1
                                     {
                                         // Convert.ToInt32 with base 16 accepts the 0x prefix; the
                                         // value goes back to a decimal string, so 10 becomes 16.
-                                        text = Convert.ToInt32("0x" + text, 16).ToString();
+                                        text = Convert.ToInt32("0x" + text, D_CHANGE_HEX_VALUE).ToString();
                                     }
                                     catch (Exception ex)
                                     {
@@ -598,7 +598,7 @@ namespace ConsoleApplication1
                                     int out_size = Convert.ToInt32(bin_size);
                                     byte[] out_data = new byte[out_size];
 
-                                    string size_str = Convert.ToString(bin_size, 16);
+                                    string size_str = Convert.ToString(bin_size, D_CHANGE_HEX_VALUE);
                                     for (int k = size_str.Length; k < 8; k++)
                                     {
                                         size_str = "0" + size_str;
@@ -706,7 +706,7 @@ namespace ConsoleApplication1
                                         rec_line = Cut_Line(ref data_str, 0, 1);
                                         for_write_data = true;
                                         Set_Change_Binary(rec_line, ref rec_total, mem_mode);
-                                        start_addr = Convert.ToString(str_addr, 16);
+                                        start_addr = Convert.ToString(str_addr, D_CHANGE_HEX_VALUE);
                                         linear_flg = false;
                                     }
 
@@ -768,7 +768,7 @@ namespace ConsoleApplication1
                                     string rec_tail = Cut_Line(ref rec_line, rec_line.Length - 2, 2);
                                     for_write_data = true;
                                     Set_Change_Binary(rec_line, ref rec_total, mem_mode);
-                                    start_addr = Convert.ToString(str_addr, 16);
+                                    start_addr = Convert.ToString(str_addr, D_CHANGE_HEX_VALUE);
 
                                     dat_length = All_Length.Substring(0, 8);
                                     All_Length = Cut_Line(ref All_Length, 0, 9);
@@ -827,11 +827,11 @@ namespace ConsoleApplication1
 
                                 //これまでで書いた.binファイルのサム値取得
                                 binary_firmware.Close();
-                                BinaryReader test = new System.IO.BinaryReader(File.Open(File_binary_firmware, FileMode.Open, FileAccess.Read));
+                                BinaryReader sum_reader = new System.IO.BinaryReader(File.Open(File_binary_firmware, FileMode.Open, FileAccess.Read));
                                 // Reads at most g_snd_byte_file bytes, so a longer file is only
                                 // partly summed.
-                                byte[] sum_bin_bef = test.ReadBytes(g_snd_byte_file);
-                                test.Close();
+                                byte[] sum_bin_bef = sum_reader.ReadBytes(g_snd_byte_file);
+                                sum_reader.Close();
 
 
                                 //■サム値計算
@@ -842,7 +842,7 @@ namespace ConsoleApplication1
                                     CheckSum += sum_bin_bef[n];
                                 }
 
-                                string CCheckSum = System.Convert.ToString(CheckSum, 16);
+                                string CCheckSum = System.Convert.ToString(CheckSum, D_CHANGE_HEX_VALUE);
 
                                 // Padded to four digits, so 3f becomes 003F; a ushort never needs
                                 // more than four hex digits, so the Substring keeps the whole
@@ -867,7 +867,7 @@ namespace ConsoleApplication1
                                 write.Write(ENTER_CODE);
 
                                 ret_bool = true;
-                                test.Close();
+                                sum_reader.Close();
                                 write.Close();
                                 file_end = true;
                                 break;
@@ -921,14 +921,14 @@ namespace ConsoleApplication1
                 try
                 {
                     //■先頭2文字がデータ数
-                    get_text = data_record.Substring(0, 2);
+                    get_text = data_record.Substring(0, D_REC_DATA_NUM_SIZE);
                     // The count is one hex byte, 0 to 255, but data_offset holds 64, so a longer
                     // record throws into the buffer error.
-                    get_size = Convert.ToByte(get_text, D_BIT_SHIFT_16);
+                    get_size = Convert.ToByte(get_text, D_CHANGE_HEX_VALUE);
 
                     //■続く4文字がアドレス下位
-                    get_text = data_record.Substring(D_REC_DATA_WR_ADDR_POS, 4);
-                    low_addr = Convert.ToUInt32(get_text, D_BIT_SHIFT_16);
+                    get_text = data_record.Substring(D_REC_DATA_WR_ADDR_POS, D_REC_DATA_ADDR_SIZE);
+                    low_addr = Convert.ToUInt32(get_text, D_CHANGE_HEX_VALUE);
                     // Address 0010 with g_offset 0x08000000 gives 0x08000010.
                     low_addr += g_offset;                                                               //■上位アドレスを足す
 
@@ -936,12 +936,12 @@ namespace ConsoleApplication1
                 if (linear_flg){ str_addr = low_addr; }
 
                 //■データ部分の16進数文字列をバイトに変換
-                mem_offset = (8);
+                mem_offset = D_REC_DATA_DATA_POS;
                 for (int j = 0; j < get_size; j++)
                 {
                     get_text = data_record.Substring(mem_offset, 2);
                     // Data pairs start at index 8; a byte offset covers 64 pairs, up to 8 + 128.
-                    data_offset[j] = (byte)Convert.ToUInt32(get_text, D_BIT_SHIFT_16);              //8から始まる２文字ずつ数値に変換
+                    data_offset[j] = (byte)Convert.ToUInt32(get_text, D_CHANGE_HEX_VALUE);              //8から始まる２文字ずつ数値に変換
 
                     mem_offset += 2;
 
@@ -994,8 +994,8 @@ namespace ConsoleApplication1
             else
             {
                 // Counting only: the count field is added to total_size.
-                get_text = data_record.Substring(0, 2);
-                get_size = Convert.ToByte(get_text, D_BIT_SHIFT_16);
+                get_text = data_record.Substring(0, D_REC_DATA_NUM_SIZE);
+                get_size = Convert.ToByte(get_text, D_CHANGE_HEX_VALUE);
                 total_size = total_size + (uint)get_size;
             }
 

@@ -124,7 +124,7 @@ namespace ConsoleApplication1
             // Copies get_size bytes from the block, starting at data_pos, into the start of
             // data_buff; Array.Copy throws if either range runs past its array or the block buffer
             // is null.
-            Array.Copy(g_mem_block[block_num].mem, data_pos, data_buff, (int)0, get_size);
+            Array.Copy(g_mem_block[block_num].mem, data_pos, data_buff, 0, get_size);
         }
 
         //===============================================
