@@ -32,7 +32,7 @@ namespace ConsoleApplication1
             int percent_all = 99;       //出力フォルダ番号の上限
             int firm_mode = 0;          //0:ファームウェア 1:OSソフト
 
-            FirmwareHexLoader RBR = new FirmwareHexLoader();
+            FirmwareHexLoader hex_loader = new FirmwareHexLoader();
             // With firm_mode 0 the constructor's zero-to-one rule gives a single block whose
             // buffer is never allocated here, so the later InitAllMemBlock only resets its
             // metadata.
@@ -86,7 +86,7 @@ namespace ConsoleApplication1
                         {
                             Console.Write("Can't open the firmware file.");
                             t = false;
-                            return t ? 1 : 0;
+                            return 0;
                         }
                     }
 
@@ -134,14 +134,14 @@ namespace ConsoleApplication1
                             {
                                 Console.Write("Can't open the firmware file.");
                                 t = false;
-                                return t ? 1 : 0;
+                                return 0;
                             }
                         }
                     }
 
                     // path_data ends with a separator, so the converter appends its file names
                     // directly.
-                    RBR.ConvertHexToBinary(ref path_cash, ref path_data);
+                    hex_loader.ConvertHexToBinary(ref path_cash, ref path_data);
                     path_cash = "";
 
                     g_mem.InitAllMemBlock();
