@@ -108,46 +108,46 @@ internal class Module1
     {
         return Manager.getInstance().tmpSendMessage(targetId, msg, isPrivate);
     }
-    internal static unsafe void initCallContext(CKenwoodNexedgeCallContext* cc1, Kenwood.Nxipci.CallManagement.CallContext cc2)
+    internal static unsafe void initCallContext(CKenwoodNexedgeCallContext* context, CallContext cc)
     {
-        cc1->id = cc2.CallContextId;
-        cc1->callType = (sbyte)cc2.CallType;
-        cc1->communicationState = (sbyte)cc2.CommunicationState;
-        if (cc2.CurrentState is OffHookingState)
+        context->id = cc.CallContextId;
+        context->callType = (sbyte)cc.CallType;
+        context->communicationState = (sbyte)cc.CommunicationState;
+        if (cc.CurrentState is OffHookingState)
         {
-            cc1->state = 1;
+            context->state = 1;
         }
-        else if (cc2.CurrentState is RingingState)
+        else if (cc.CurrentState is RingingState)
         {
-            cc1->state = 2;
+            context->state = 2;
         }
-        else if (cc2.CurrentState is TransportingState)
+        else if (cc.CurrentState is TransportingState)
         {
-            cc1->state = 3;
-        }
-        else
-        {
-            cc1->state = 0;
-        }
-        cc1->destSubscriberType = (sbyte)cc2.DestSubscriberType;
-        cc1->destId = cc2.DestID;
-        cc1->destSubId = cc2.DestSubID ?? -1;
-        cc1->isIncoming = cc2.IsIncoming;
-        cc1->isRemoved = cc2.IsRemoved;
-        cc1->isVoiceCall = cc2.IsVoiceCall;
-        if (cc2.PttContext.CurrentState is ReceiveState)
-        {
-            cc1->pttState = 1;
-        }
-        else if (cc2.PttContext.CurrentState is TransmitState)
-        {
-            cc1->pttState = 2;
+            context->state = 3;
         }
         else
         {
-            cc1->pttState = 0;
+            context->state = 0;
         }
-        cc1->pttSession = cc2.PttContext.IsSession;
+        context->destSubscriberType = (sbyte)cc.DestSubscriberType;
+        context->destId = cc.DestID;
+        context->destSubId = cc.DestSubID ?? -1;
+        context->isIncoming = cc.IsIncoming;
+        context->isRemoved = cc.IsRemoved;
+        context->isVoiceCall = cc.IsVoiceCall;
+        if (cc.PttContext.CurrentState is ReceiveState)
+        {
+            context->pttState = 1;
+        }
+        else if (cc.PttContext.CurrentState is TransmitState)
+        {
+            context->pttState = 2;
+        }
+        else
+        {
+            context->pttState = 0;
+        }
+        context->pttSession = cc.PttContext.IsSession;
     }
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool isRemovedCall(Call c)
